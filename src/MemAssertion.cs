@@ -120,12 +120,12 @@ namespace GaltaVan.NetMemProfiler
         {
             if (type.IsNested)
             {
-                // Write containing type first, with delimiter '+'
+                // Write containing type first, then '+' and this type's own name
                 Type containingType = type.DeclaringType;
                 // The containing type is written without generic arguments or module. Only the
                 // outermost call appends these, once.
                 AppendTypeString(containingType, false, false, dest);
-                dest.Append("+");
+                dest.Append("+" + type.Name);
             }
             else // Nested types "inherit" the namespace from the containing type.
                 dest.Append(type.Namespace + "." + type.Name);
@@ -168,10 +168,11 @@ namespace GaltaVan.NetMemProfiler
             int containingTypeGenericArgCount = 0;
             if (type.IsNested)
             {
-                // Write containing type first
+                // Write containing type first, then '.' and this type's own name without the
+                // backtick arity suffix
                 Type containingType = type.DeclaringType;
                 containingTypeGenericArgCount = AppendPrettyTypeString(containingType, dest);
-                dest.Append(".");
+                dest.Append("." + type.Name.Split('`')[0]);
             }
             else // Nested types "inherit" the namespace from the containing type.
             {
