@@ -86,14 +86,14 @@ namespace GaltaVan.NetMemProfiler.Tests
 		{
 			Assert.True( MemProfiler.IsProfiling );
 
-			string dir = AppContext.BaseDirectory;
+			string temp = Directory.CreateTempSubdirectory().FullName, dir = AppContext.BaseDirectory;
 			if( !withLibrary )
 			{
-				dir = Directory.CreateTempSubdirectory().FullName;
+				dir = temp;
 				foreach( string file in new[] { "Example.dll", "Example.runtimeconfig.json", "GaltaVan.NetMemProfiler.dll" } )
 					File.Copy( Path.Combine( AppContext.BaseDirectory, file ), Path.Combine( dir, file ) );
 			}
-			string log = Path.Combine( Directory.CreateTempSubdirectory().FullName, "profilercallback.log" );
+			string log = Path.Combine( temp, "profilercallback.log" );
 
 			ProcessStartInfo start = new ProcessStartInfo( "dotnet", "\"" + Path.Combine( dir, "Example.dll" ) + "\"" );
 			start.RedirectStandardOutput = true;
@@ -113,6 +113,7 @@ namespace GaltaVan.NetMemProfiler.Tests
 			Assert.Equal( "IsProfiling: " + profiling, lines[0] );
 			Assert.Equal( !profiling, lines.Skip( 1 ).All( line => line.EndsWith( "True" ) ) );
 			Assert.Equal( profiling, File.Exists( log ) );
+			Directory.Delete( temp, true );
 		}
 
 		[Fact]
