@@ -77,21 +77,6 @@ static void WriteLine( const char *format, ... )
 		fclose( f );
 }
 
-/* Whether key is in the key list: each key ends in '\0', and the list ends at an empty key. */
-static int InKeys( const char16_t *types, const char *key, size_t len )
-{
-	int found = 0;
-	for( const char16_t *t = types; t && *t && !found; )
-	{
-		char *k = ToUtf8( t );
-		found = strlen( k ) == len && strncmp( k, key, len ) == 0;
-		free( k );
-		while( *t++ )
-			;
-	}
-	return found;
-}
-
 /* Joins the key list with "; ", the form PROFILERCALLBACK_LIVE_TYPES takes. */
 static char *JoinKeys( const char16_t *types )
 {
@@ -110,6 +95,20 @@ static char *JoinKeys( const char16_t *types )
 			;
 	}
 	return joined;
+}
+
+/* Whether the entry's n bytes are one of the keys that JoinKeys joined. */
+static int InKeys( const char *keys, const char *entry, size_t n )
+{
+	for( const char *k = keys; *k; )
+	{
+		const char *end = strstr( k, "; " );
+		size_t len = end ? (size_t)( end - k ) : strlen( k );
+		if( len == n && strncmp( k, entry, n ) == 0 )
+			return 1;
+		k = end ? end + 2 : k + len;
+	}
+	return 0;
 }
 
 int IsProfilerActive( void )
@@ -173,18 +172,19 @@ static int Assert( const char *name, int except, int snapShotId, const char16_t 
 	int includeSubclasses, int cmpGcCount, int callStackId, const char16_t *assertionText,
 	const char16_t *typesText )
 {
+	char *keys = JoinKeys( types );
 	int ok = 1;
 	const char *live = getenv( "PROFILERCALLBACK_LIVE_TYPES" );
 	while( live && *live && ok )
 	{
 		const char *end = strchr( live, ';' );
 		size_t n = end ? (size_t)( end - live ) : strlen( live );
-		if( n > 0 && InKeys( types, live, n ) != except )
+		if( n > 0 && InKeys( keys, live, n ) != except )
 			ok = 0;
 		live = end ? end + 1 : NULL;
 	}
 
-	char *keys = JoinKeys( types ), *text = ToUtf8( assertionText ), *shown = ToUtf8( typesText );
+	char *text = ToUtf8( assertionText ), *shown = ToUtf8( typesText );
 	pthread_mutex_lock( &mutex );
 	WriteLine( "%s snapShot=%d keys=[%s] thisThreadOnly=%d includeSubclasses=%d cmpGcCount=%d callStack=%d "
 		"text=[%s] types=[%s] -> %d", name, snapShotId, keys, thisThreadOnly, includeSubclasses, cmpGcCount,
