@@ -128,7 +128,7 @@ namespace GaltaVan.NetMemProfiler
                 dest.Append("+" + type.Name);
             }
             else // Nested types "inherit" the namespace from the containing type.
-                dest.Append(type.Namespace + "." + type.Name);
+                dest.Append(type.Namespace + (type.Namespace == null ? "" : ".") + type.Name);
 
             if (includeGenericTypeArgs)
             {
@@ -161,7 +161,7 @@ namespace GaltaVan.NetMemProfiler
         /// Builds the display name. For example, Dictionary&lt;string, int&gt; becomes
         /// "System.Collections.Generic.Dictionary&lt;System.String, System.Int32&gt;", and an open
         /// definition becomes "Dictionary&lt;,&gt;". The return value is the number of generic
-        /// arguments written at this level.
+        /// arguments of this type, its containing types' included.
         /// </summary>
         static int AppendPrettyTypeString(Type type, StringBuilder dest)
         {
@@ -171,6 +171,10 @@ namespace GaltaVan.NetMemProfiler
                 // Write containing type first, then '.' and this type's own name without the
                 // backtick arity suffix
                 Type containingType = type.DeclaringType;
+                // DeclaringType is always the open definition, so a constructed nested type
+                // passes its leading arguments on to the containing type, which writes them.
+                if (containingType.IsGenericTypeDefinition && type.IsConstructedGenericType)
+                    containingType = containingType.MakeGenericType(type.GetGenericArguments()[..containingType.GetGenericArguments().Length]);
                 containingTypeGenericArgCount = AppendPrettyTypeString(containingType, dest);
                 dest.Append("." + type.Name.Split('`')[0]);
             }
@@ -183,17 +187,17 @@ namespace GaltaVan.NetMemProfiler
                 if (idxBQ >= 0)
                     typeName = typeName.Substring(0, idxBQ);
 
-                dest.Append(type.Namespace + "." + typeName);
+                dest.Append(type.Namespace + (type.Namespace == null ? "" : ".") + typeName);
             }
 
             Type[] genericArgs = type.GetGenericArguments();
-            if (genericArgs.Length > 0)
+            if (genericArgs.Length > containingTypeGenericArgCount)
             {
                 bool isTypeDefinition = type.IsGenericTypeDefinition;                
                 dest.Append("<");
-                for (int i = 0; i < genericArgs.Length; i++)
+                for (int i = containingTypeGenericArgCount; i < genericArgs.Length; i++)
                 {
-                    if (i > 0)
+                    if (i > containingTypeGenericArgCount)
                     {
                         // Open definitions use "," with no space, so two parameters are shown as
                         // "<,>".
@@ -210,7 +214,7 @@ namespace GaltaVan.NetMemProfiler
                 dest.Append(">");
 
                 // GetGenericArguments on a nested type also includes the containing type's
-                // arguments, so those arguments can be printed again at this level.
+                // arguments, which the containing type has already written and this level skips.
                 containingTypeGenericArgCount = genericArgs.Length;
             }
 

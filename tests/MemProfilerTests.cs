@@ -10,6 +10,9 @@ using Xunit;
 // The tests read the stand-in's shared log, so they run one at a time.
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
+// A generic type outside any namespace.
+public class Global<T> { }
+
 namespace GaltaVan.NetMemProfiler.Tests
 {
 	// profiler.runsettings names Leaky in PROFILERCALLBACK_LIVE_TYPES, so the stand-in sees it as alive.
@@ -278,6 +281,9 @@ namespace GaltaVan.NetMemProfiler.Tests
 			log = Assertion( () => MemAssertion.NoInstances( typeof( Outer.G<int> ) ), true );
 			Assert.Contains( "keys=[" + Ns + "Outer+G`1[[System.Int32" + Corelib + "]]" + Dll + "]", log );
 			Assert.Contains( "types=[" + Ns + "Outer.G<System.Int32>]", log );
+			log = Assertion( () => MemAssertion.NoInstances( typeof( Global<int> ) ), true );
+			Assert.Contains( "keys=[Global`1[[System.Int32" + Corelib + "]]" + Dll + "]", log );
+			Assert.Contains( "types=[Global<System.Int32>]", log );
 			log = Assertion( () => MemAssertion.NoInstances( typeof( Dictionary<string, int> ) ), true );
 			Assert.Contains( "keys=[System.Collections.Generic.Dictionary`2[[System.String" + Corelib + "][System.Int32" + Corelib + "]]" + Corelib + "]", log );
 			Assert.Contains( "types=[System.Collections.Generic.Dictionary<System.String, System.Int32>]", log );
