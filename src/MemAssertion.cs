@@ -38,7 +38,7 @@ namespace GaltaVan.NetMemProfiler
             if (!isInitialized)
             {
                 // Trig lazy initialization of MemAssertion
-                using (AssertionsSession assertionsileAssert = BeginAssertions())
+                using (AssertionsSession session = BeginAssertions())
                 {
                 }
 
