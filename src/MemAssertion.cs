@@ -413,12 +413,10 @@ namespace GaltaVan.NetMemProfiler
                 if (snapShot == null)
                     snapShot = MemProfiler.FastInternalSnapShot();
 
-                string typesStr = CreateTypeString(type, true);
-
                 // A false result means instances were found. The leak is recorded and false is
                 // returned without the KeepAlive, so the snapshot stays reachable only up to the
                 // native call.
-                if (!AssertNoInstancesOfTypes(snapShot.SnapShotId, typesStr, false, includeSubclasses,
+                if (!AssertNoInstancesOfTypes(snapShot.SnapShotId, CreateTypeString(type, true), false, includeSubclasses,
                     0, callStackId, assertionText, typeText))
                 {
                     SetMemoryLeakDetected();
@@ -725,7 +723,7 @@ namespace GaltaVan.NetMemProfiler
                     // No snapshot was supplied, compare with the last one
                     MemSnapShot lastCallSnapshot = MemProfiler.LastSnapShot;
                     if (lastCallSnapshot.HasGcCount)
-                        cmpGc = MemProfiler.LastSnapShot.GcCount;
+                        cmpGc = lastCallSnapshot.GcCount;
                 }
 
                 // The "API" string is the machine-readable type key; typeText is only used in the
@@ -766,7 +764,7 @@ namespace GaltaVan.NetMemProfiler
                     // No snapshot was supplied, compare with the last one
                     MemSnapShot lastCallSnapshot = MemProfiler.LastSnapShot;
                     if (lastCallSnapshot.HasGcCount)
-                        cmpGc = MemProfiler.LastSnapShot.GcCount;
+                        cmpGc = lastCallSnapshot.GcCount;
                 }
 
                 if (!AssertNoInstancesOfTypes(snapShot.SnapShotId, CreateTypesString(types, true), thisThreadOnly, includeSubclasses,
@@ -960,7 +958,7 @@ namespace GaltaVan.NetMemProfiler
                     // No snapshot was supplied, compare with the last one
                     MemSnapShot lastCallSnapshot = MemProfiler.LastSnapShot;
                     if (lastCallSnapshot.HasGcCount)
-                        cmpGc = MemProfiler.LastSnapShot.GcCount;
+                        cmpGc = lastCallSnapshot.GcCount;
                 }
                     
 
@@ -1004,7 +1002,7 @@ namespace GaltaVan.NetMemProfiler
                     // No snapshot was supplied, compare with the last one
                     MemSnapShot lastCallSnapshot = MemProfiler.LastSnapShot;
                     if (lastCallSnapshot.HasGcCount)
-                        cmpGc = MemProfiler.LastSnapShot.GcCount;
+                        cmpGc = lastCallSnapshot.GcCount;
                 }
 
                 if (!AssertNoInstancesExceptOfTypes(snapShot.SnapShotId, CreateTypesString(types, true), thisThreadOnly, includeSubclasses,
