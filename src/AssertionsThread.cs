@@ -6,7 +6,7 @@
 namespace GaltaVan.NetMemProfiler
 {
     /// <summary>
-    /// Selects which threads a leak check waits on before inspecting memory.
+    /// Selects which threads' new instances an assertion checks: the calling thread's (Caller) or all (All).
     /// </summary>
     public enum AssertionsThread
     {
