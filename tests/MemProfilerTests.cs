@@ -85,7 +85,7 @@ namespace GaltaVan.NetMemProfiler.Tests
 		[InlineData( "{00000000-0000-0000-0000-000000000000}", true, false )]
 		[InlineData( "{fa6880b7-74a8-4593-a3c9-926db8dfd9df}", false, false )]
 		[InlineData( "{0fd31215-018a-4225-8856-922470393c6b}", true, true )]
-		public void Job1_IsProfilingOnlyUnderTheProfilerElseEveryCallDoesNothing( string corProfiler, bool withLibrary, bool profiling )
+		public void IsProfilingOnlyUnderTheProfilerElseEveryCallDoesNothing( string corProfiler, bool withLibrary, bool profiling )
 		{
 			Assert.True( MemProfiler.IsProfiling );
 
@@ -120,10 +120,10 @@ namespace GaltaVan.NetMemProfiler.Tests
 		}
 
 		[Fact]
-		public void Job2_SnapShotsCarryTheirGcCountAndBecomeTheLastOne()
+		public void SnapShotsCarryTheirGcCountAndBecomeTheLastOne()
 		{
 			MemSnapShot named = MemSnapShot.Empty, unnamed = MemSnapShot.Empty;
-			Assert.Contains( "CollectFullSnapShot name=[job 2]", Log( () => named = MemProfiler.FullSnapShot( "job 2" ) ) );
+			Assert.Contains( "CollectFullSnapShot name=[named]", Log( () => named = MemProfiler.FullSnapShot( "named" ) ) );
 			MemSnapShot fast = MemProfiler.FastSnapShot();
 			Assert.True( fast == named );
 			Assert.False( fast != named );
@@ -143,13 +143,13 @@ namespace GaltaVan.NetMemProfiler.Tests
 		}
 
 		[Fact]
-		public void Job3_RealTimeCommentReachesTheProfiler()
+		public void RealTimeCommentReachesTheProfiler()
 		{
 			Assert.Contains( "AddRealTimeComment [Käse ✓ 𝄞]", Log( () => MemProfiler.AddRealTimeComment( "Käse ✓ 𝄞" ) ) );
 		}
 
 		[Fact]
-		public void Job4_NoInstancesOnAllThreadsWithoutGcComparison()
+		public void NoInstancesOnAllThreadsWithoutGcComparison()
 		{
 			MemProfiler.FullSnapShot();
 			string log = Assertion( () => MemAssertion.NoInstances( typeof( Leaky ) ), false );
@@ -191,7 +191,7 @@ namespace GaltaVan.NetMemProfiler.Tests
 		}
 
 		[Fact]
-		public void Job5_NoNewInstancesEveryOverload()
+		public void NoNewInstancesEveryOverload()
 		{
 			Type leaky = typeof( Leaky );
 			Type[] types = { typeof( Clean ), typeof( Leaky ) };
@@ -219,7 +219,7 @@ namespace GaltaVan.NetMemProfiler.Tests
 		}
 
 		[Fact]
-		public void Job6_NoNewInstancesExceptEveryOverload()
+		public void NoNewInstancesExceptEveryOverload()
 		{
 			Type leaky = typeof( Leaky );
 			Type[] types = { typeof( Clean ), typeof( Leaky ) };
@@ -244,7 +244,7 @@ namespace GaltaVan.NetMemProfiler.Tests
 		}
 
 		[Fact]
-		public void Job7_SessionSharesOneSnapShotAndReportsItsLeaksOnceWhenItEnds()
+		public void SessionSharesOneSnapShotAndReportsItsLeaksOnceWhenItEnds()
 		{
 			string inSession = null;
 			string log = Log( () =>
